@@ -1,0 +1,2 @@
+namespace MusikdateienSyncer;
+public partial class App: System.Windows.Application {}
