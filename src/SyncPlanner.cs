@@ -219,9 +219,9 @@ public static class SyncPlanner
     private static string NormalizeAndValidateRoot(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Bitte beide Ordner auswählen.");
-        // Trailing separators are removed so that "D:\Music\" and "D:\Music" compare equal and the
-        // separator appended in ValidateRootRelationship is not doubled.
-        var full = Path.GetFullPath(path.Trim()).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // A trailing separator is removed so that "D:\Music\" and "D:\Music" compare equal. A drive
+        // root such as "E:\" keeps it, because "E:" alone would mean the drive's current folder.
+        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path.Trim()));
         if (!Directory.Exists(full)) throw new DirectoryNotFoundException($"Der Ordner wurde nicht gefunden: {full}");
         return full;
     }
@@ -232,9 +232,10 @@ public static class SyncPlanner
             throw new ArgumentException("Ordner A und Ordner B müssen verschieden sein.");
         var separator = Path.DirectorySeparatorChar.ToString();
         // Appending the separator limits prefix matches to whole folder names: "D:\Music" with
-        // "D:\Music\Rock" is rejected, while "D:\Music" with "D:\Music2" passes.
-        if (left.StartsWith(right + separator, StringComparison.OrdinalIgnoreCase) ||
-            right.StartsWith(left + separator, StringComparison.OrdinalIgnoreCase))
+        // "D:\Music\Rock" is rejected, while "D:\Music" with "D:\Music2" passes. A drive root
+        // already ends with the separator, so it is not doubled.
+        if (left.StartsWith(right.TrimEnd(Path.DirectorySeparatorChar) + separator, StringComparison.OrdinalIgnoreCase) ||
+            right.StartsWith(left.TrimEnd(Path.DirectorySeparatorChar) + separator, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("Die Ordner dürfen nicht ineinander liegen. Wählen Sie zwei getrennte Ordner.");
     }
 }
