@@ -208,7 +208,9 @@ public partial class MainWindow:Window
         if(string.IsNullOrWhiteSpace(property))return;
         var view=CollectionViewSource.GetDefaultView(((DataGrid)sender).ItemsSource);
         view.SortDescriptions.Clear();
-        // Clearing the old descriptions first keeps a single active sort column.
+        // Clearing the old descriptions and the other columns' arrows first keeps a single active
+        // sort column.
+        foreach(var column in ((DataGrid)sender).Columns)if(column!=e.Column)column.SortDirection=null;
         view.SortDescriptions.Add(new SortDescription(property,direction));
         e.Handled=true;
     }
