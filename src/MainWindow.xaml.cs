@@ -167,7 +167,7 @@ public partial class MainWindow:Window
     private void SetSelection(string group,bool selected)
     {
         // Any tag other than "missing", including no tag at all, selects the replacement list.
-        foreach(var candidate in group=="missing"?Missing:(System.Collections.ObjectModel.ObservableCollection<SyncCandidate>)Replacements)
+        foreach(var candidate in group=="missing"?Missing:Replacements)
             candidate.IsSelected=selected;
         // Recomputed once after the loop, so the count and the sync button reflect the final
         // state.
