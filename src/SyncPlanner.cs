@@ -7,8 +7,6 @@
  * have changed since.
  */
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 
 namespace MusikdateienSyncer;
 
@@ -30,8 +28,8 @@ public static class SyncPlanner
         var warnings = new List<string>();
         var left = Enumerate(leftRoot, warnings, cancellationToken);
         var right = Enumerate(rightRoot, warnings, cancellationToken);
-        var candidates = new List<SyncCandidate>();
-        var skipped = new List<SyncCandidate>();
+        var replacements = new List<SyncCandidate>();
+        var missing = new List<SyncCandidate>();
         // Keys are relative paths, so "Album\Song.mp3" on A and "album\song.MP3" on B are one
         // entry. The union is sorted to give a stable display order.
         var names = left.Keys.Union(right.Keys, StringComparer.OrdinalIgnoreCase)
@@ -43,15 +41,15 @@ public static class SyncPlanner
             var hasLeft = left.TryGetValue(relative, out var leftFile);
             var hasRight = right.TryGetValue(relative, out var rightFile);
 
-            // Paths found on one side only go to the skipped list, with the destination built
+            // Paths found on one side only go to the missing list, with the destination built
             // under the opposite root from the same relative path.
             if (hasLeft && !hasRight)
             {
-                skipped.Add(CreateMissing(leftFile!, Path.Combine(rightRoot, relative), "A → B"));
+                missing.Add(CreateMissing(leftFile!, Path.Combine(rightRoot, relative), "A → B"));
             }
             else if (!hasLeft && hasRight)
             {
-                skipped.Add(CreateMissing(rightFile!, Path.Combine(leftRoot, relative), "B → A"));
+                missing.Add(CreateMissing(rightFile!, Path.Combine(leftRoot, relative), "B → A"));
             }
             else if (leftFile!.Size != rightFile!.Size)
             {
@@ -63,7 +61,7 @@ public static class SyncPlanner
                 var direction = ReferenceEquals(source, leftFile) ? "A → B" : "B → A";
                 var newerNote = source.Modified > existing.Modified ? "größer und neuer" :
                     source.Modified < existing.Modified ? "größer (trotz älterem Änderungsdatum)" : "größer";
-                candidates.Add(new SyncCandidate
+                replacements.Add(new SyncCandidate
                 {
                     Kind = SyncActionKind.Replace,
                     Source = source,
@@ -75,7 +73,7 @@ public static class SyncPlanner
             }
         }
 
-        return new ScanResult(candidates, skipped, left.Count, right.Count, warnings);
+        return new ScanResult(replacements, missing, left.Count, right.Count, warnings);
     }
 
     public static async Task<SyncResult> ExecuteAsync(IEnumerable<SyncCandidate> candidates,
